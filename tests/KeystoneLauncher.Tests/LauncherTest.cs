@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using Keystone.Launcher;
 using Keystone.Stubs;
 using Keystone.Update;
@@ -19,7 +20,7 @@ public abstract class LauncherTest : IDisposable
     protected static readonly Dictionary<string, byte[]> Game1 = new()
     {
         ["bin/game"] = "#!/bin/sh\necho played > played.txt\n"u8.ToArray(),
-        ["data.pak"] = Random.Shared.GetItems<byte>(Enumerable.Range(0, 256).Select(i => (byte)i).ToArray(), 200_000),
+        ["data.pak"] = RandomNumberGenerator.GetBytes(200_000),
         ["readme.txt"] = "build 1"u8.ToArray(),
     };
 
