@@ -48,7 +48,7 @@ public sealed class Installer(IContentSource source, string root)
         {
             var local = InstallPaths.ToLocal(Root, file.Path);
             var before = verified;
-            var hashed = progress == null ? null
+            var hashed = !verify || progress == null ? null
                 : new Progress<long>(n => progress.Report(new(UpdateStage.Verifying, before + n, manifest.TotalSize)));
             var installed = File.Exists(local) && new FileInfo(local).Length == file.Size && (verify
                 ? await Hashing.FileSha256Async(local, hashed, ct) == file.Sha256
@@ -72,9 +72,10 @@ public sealed class Installer(IContentSource source, string root)
             long done = 0;
             foreach (var chunk in plan.ChunksToDownload)
             {
-                var bytes = await source.FetchAsync($"chunks/{chunk.Sha256}", ct);
+                var path = $"chunks/{chunk.Sha256}";
+                var bytes = await source.FetchAsync(path, ct);
                 if (Convert.ToHexStringLower(SHA256.HashData(bytes)) != chunk.Sha256)
-                    throw new UpdateException($"{source.PublicUrl($"chunks/{chunk.Sha256}")}: content does not match its hash");
+                    throw new UpdateException($"{source.PublicUrl(path)}: content does not match its hash");
                 await File.WriteAllBytesAsync(Path.Combine(ChunkFolder, chunk.Sha256), bytes, ct);
                 progress?.Report(new(UpdateStage.Downloading, done += bytes.Length, plan.DownloadBytes));
             }
