@@ -50,10 +50,10 @@ public static class Cli
             var versionUrl = source.PublicUrl(InstallPaths.VersionPath(env.Settings.Channel, "game", env.Platform));
             // The marker records the installed launcher when one exists, otherwise the running
             // executable.
-            var marker = File.Exists(env.InstalledLauncherPath) ? env.InstalledLauncherPath : LauncherEnv.RunningPath;
+            var launcherPath = File.Exists(env.InstalledLauncherPath) ? env.InstalledLauncherPath : LauncherEnv.RunningPath;
             // Written even when nothing changed, so the marker always names the manifest just
             // fetched.
-            installer.WriteMarker(manifest, versionUrl, marker);
+            installer.WriteMarker(manifest, versionUrl, launcherPath);
 
             if (args.Contains("--play"))
             {
