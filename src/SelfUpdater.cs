@@ -111,7 +111,7 @@ public static class SelfUpdater
         // args[0] is the finish flag; a missing or unparsable pid gives 0, which skips the wait.
         var waitFor = args.Length > 1 && int.TryParse(args[1], out var pid) ? pid : 0;
         var launcherArgs = args.Length > 2 ? args[2..] : Array.Empty<string>();
-        var finisher = new LauncherEnv(launcherArgs);
+        var env = new LauncherEnv(launcherArgs);
 
         try
         {
@@ -122,7 +122,7 @@ public static class SelfUpdater
         }
         catch (ArgumentException) { }
         catch (InvalidOperationException) { }
-        var target = finisher.InstalledLauncherPath;
+        var target = env.InstalledLauncherPath;
 
         // The old process may still hold the file briefly after exiting: up to 21 attempts 500 ms
         // apart, about 10 s in all, before giving up.
@@ -138,14 +138,14 @@ public static class SelfUpdater
             {
                 if (attempt >= 20)
                 {
-                    finisher.Log($"self-update: could not replace {target}: {ex.Message}");
+                    env.Log($"self-update: could not replace {target}: {ex.Message}");
                     return 1;
                 }
                 Thread.Sleep(500);
             }
         }
 
-        finisher.Log($"self-update: replaced {target}, starting it");
+        env.Log($"self-update: replaced {target}, starting it");
         Process.Start(new ProcessStartInfo(target) { UseShellExecute = false }.WithArgs(launcherArgs));
         return 0;
     }
